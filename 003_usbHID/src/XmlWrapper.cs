@@ -36,7 +36,7 @@ namespace usbHID
                 // An element becomes a list when it has several children named like its first
                 // child, or when its own name is the plural of that child's name. For example,
                 // Ports holding Port gives a list.
-                var isArray = gn.HasElements && (gn.Elements().Count() > 1 && gn.Elements().All(e => e.Name.LocalName.ToLower() == gn.Elements().First().Name.LocalName) || gn.Name.LocalName.ToLower() == pluralizationService.Pluralize(gn.Elements().First().Name.LocalName).ToLower());
+                var isArray = gn.HasElements && (gn.Elements().Count() > 1 && gn.Elements().All(e => e.Name.LocalName.ToLower() == gn.Elements().First().Name.LocalName.ToLower()) || gn.Name.LocalName.ToLower() == pluralizationService.Pluralize(gn.Elements().First().Name.LocalName).ToLower());
                 var elementList = !isArray ? new List<XElement>() { gn } : gn.Elements().ToList();
 
                 List<object> values = new List<object>();
@@ -84,7 +84,7 @@ namespace usbHID
             PluralizationService pluralizationService = PluralizationService.CreateService(CultureInfo.CreateSpecificCulture("en-us"));
             node.Elements().AsParallel().ForAll(gn =>
             {
-                var isArray = gn.HasElements && (gn.Elements().Count() > 1 && gn.Elements().All(e => e.Name.LocalName.ToLower() == gn.Elements().First().Name.LocalName) || gn.Name.LocalName.ToLower() == pluralizationService.Pluralize(gn.Elements().First().Name.LocalName).ToLower());
+                var isArray = gn.HasElements && (gn.Elements().Count() > 1 && gn.Elements().All(e => e.Name.LocalName.ToLower() == gn.Elements().First().Name.LocalName.ToLower()) || gn.Name.LocalName.ToLower() == pluralizationService.Pluralize(gn.Elements().First().Name.LocalName).ToLower());
                 var elementList = !isArray ? new List<XElement>() { gn } : gn.Elements().ToList();
                 var values = new List<object>();
                 elementList.AsParallel().ForAll(i => { var value = i.HasElements ? ConvertFromString(null, i) : i.Value.Trim(); lock (values) { values.Add(value); } });

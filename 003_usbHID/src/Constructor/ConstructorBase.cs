@@ -19,7 +19,7 @@ namespace usbHID.Constructor
         public List<Tuple<DeviceAttribute, MethodInfo>> m_handleFunctions;
         private Thread m_ThreadReadData;
         public HIDDev Device { get; private set; }
-        public HIDInfo m_deviceInfo { get; private set; }
+        public HIDInfo m_deviceInfo { get; set; }
         public dynamic m_configFile;
         /// <summary>
         /// True keeps the read loop running. It is set only in the constructor.
