@@ -1,4 +1,4 @@
-using PjsipWrapperCppCli;
+using PjsipWrapper;
 using System.Timers;
 
 namespace DorleLia

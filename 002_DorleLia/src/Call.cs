@@ -3,11 +3,9 @@ using System.Windows.Media;
 using System.Windows;
 using DorleLia.Tools;
 using DorleLia.Managers;
-using DorleLia.API.Providers;
 using System.ComponentModel;
 using System.Threading.Tasks;
 using System.Windows.Media.Imaging;
-using DorleLia.API;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

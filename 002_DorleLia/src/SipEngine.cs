@@ -11,7 +11,6 @@ using DorleLia.Exceptions;
 using DorleLia.Managers;
 using DorleLia.Pages;
 using DorleLia.Popups;
-using DorleLia.Popups.Transfer;
 using DorleLia.Tools;
 
 namespace DorleLia

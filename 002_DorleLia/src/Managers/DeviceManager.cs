@@ -179,7 +179,7 @@ namespace DorleLia.Managers
                     try
                     {
                         WaveInCapabilities device = WaveIn.GetCapabilities(n);
-                        m_devicesListNAudio.Add(new DeviceInfo { m_idNAudio = n, m_idPjsip = index, m_name = device.ProductName, m_deviceType = DeviceType.Input, m_constructorId = device.ProductGuid.ToString() });
+                        m_devicesListNAudio.Add(new DeviceInfo { m_idNAudio = n, m_idPjsip = index, m_name = device.ProductName, m_deviceType = DeviceType.INPUT, m_constructorId = device.ProductGuid.ToString() });
                         // A device whose name appears in the default communications endpoint's
                         // friendly name gets a second entry. That entry has the same NAudio and
                         // pjsip ids, is marked m_isDefault and holds the endpoint ID. If
@@ -187,7 +187,7 @@ namespace DorleLia.Managers
                         if (Manager.Config.DefautInput.FriendlyName.Contains(device.ProductName) == true)
                         {
                             // Add default input device
-                            m_devicesListNAudio.Add(new DeviceInfo { m_idNAudio = n, m_idPjsip = index, m_name = "Périphérique de communications par défaut", m_deviceType = DeviceType.Input, m_constructorId = Manager.Config.DefautInput.ID, m_isDefault = true});
+                            m_devicesListNAudio.Add(new DeviceInfo { m_idNAudio = n, m_idPjsip = index, m_name = "Périphérique de communications par défaut", m_deviceType = DeviceType.INPUT, m_constructorId = Manager.Config.DefautInput.ID, m_isDefault = true});
                         }
                     }
                     catch (Exception e)
@@ -211,18 +211,18 @@ namespace DorleLia.Managers
                             // the outputs after it move down by one.
                             continue;
                         }
-                        m_devicesListNAudio.Add(new DeviceInfo { m_idNAudio = n, m_idPjsip = index, m_name = device.ProductName, m_deviceType = DeviceType.Output, m_constructorId = device.ProductGuid.ToString() });
+                        m_devicesListNAudio.Add(new DeviceInfo { m_idNAudio = n, m_idPjsip = index, m_name = device.ProductName, m_deviceType = DeviceType.OUTPUT, m_constructorId = device.ProductGuid.ToString() });
 
                         if (Manager.Config.DefautOutput.FriendlyName.Contains(device.ProductName) == true)
                         {
-                            m_devicesListNAudio.Add(new DeviceInfo { m_idNAudio = n, m_idPjsip = index, m_name = "Périphérique de communications par défaut", m_deviceType = DeviceType.Output, m_constructorId = Manager.Config.DefautOutput.ID, m_isDefault = true});
+                            m_devicesListNAudio.Add(new DeviceInfo { m_idNAudio = n, m_idPjsip = index, m_name = "Périphérique de communications par défaut", m_deviceType = DeviceType.OUTPUT, m_constructorId = Manager.Config.DefautOutput.ID, m_isDefault = true});
                         }
                         // The same output can get two extra default entries, one for DefautOutput
                         // and one for DefautOutputRinging. SearchDefaultDevices sets both from the
                         // same endpoint.
                         if (Manager.Config.DefautOutputRinging.FriendlyName.Contains(device.ProductName) == true)
                         {
-                            m_devicesListNAudio.Add(new DeviceInfo { m_idNAudio = n, m_idPjsip = index, m_name = "Périphérique de communications par défaut", m_deviceType = DeviceType.Output, m_constructorId = Manager.Config.DefautOutputRinging.ID, m_isDefault = true});
+                            m_devicesListNAudio.Add(new DeviceInfo { m_idNAudio = n, m_idPjsip = index, m_name = "Périphérique de communications par défaut", m_deviceType = DeviceType.OUTPUT, m_constructorId = Manager.Config.DefautOutputRinging.ID, m_isDefault = true});
                         }
                     }
                     catch (Exception e)
@@ -285,7 +285,7 @@ namespace DorleLia.Managers
                 foreach (DeviceInfo d in this.m_devicesListNAudio)
                 {
                     // Test si device d'entrée
-                    if (Manager.Config.InputDevice != null && d.m_deviceType == DeviceType.Input && d.m_name == Manager.Config.InputDevice.m_name)
+                    if (Manager.Config.InputDevice != null && d.m_deviceType == DeviceType.INPUT && d.m_name == Manager.Config.InputDevice.m_name)
                     {
                         // Input and output are matched by type and exact full name, and take the
                         // pjsip id from the current scan. When several entries match, the last one
@@ -294,7 +294,7 @@ namespace DorleLia.Managers
                         isInputWork = true;
                     }
                     // Test si device de sortie
-                    if (Manager.Config.OutputDevice != null && d.m_deviceType == DeviceType.Output && d.m_name == Manager.Config.OutputDevice.m_name)
+                    if (Manager.Config.OutputDevice != null && d.m_deviceType == DeviceType.OUTPUT && d.m_name == Manager.Config.OutputDevice.m_name)
                     {
                         Manager.Config.OutputDevice.m_idPjsip = d.m_idPjsip;
                         isOutputWork = true;

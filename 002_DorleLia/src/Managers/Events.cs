@@ -16,6 +16,36 @@ namespace DorleLia.Managers
         { get { return m_call; } }
     }
 
+    public class RingingEventArgs : EventArgs
+    {
+        private Call m_call;
+        private bool m_isSimpleRinging;
+        private bool m_isDoubleRinging;
+        private bool m_isOneBip;
+
+        public RingingEventArgs(Call call, bool isSimpleRinging, bool isDoubleRinging, bool isOneBip)
+        {
+            m_call = call;
+            m_isSimpleRinging = isSimpleRinging;
+            m_isDoubleRinging = isDoubleRinging;
+            m_isOneBip = isOneBip;
+        }
+
+        public Call Call
+        { get { return m_call; } }
+        public bool IsSimpleRinging
+        { get { return m_isSimpleRinging; } }
+        public bool IsDoubleRinging
+        { get { return m_isDoubleRinging; } }
+        public bool IsOneBip
+        { get { return m_isOneBip; } }
+
+        public override string ToString()
+        {
+            return "\nCall : " + m_call?.UniqId + "\nSimple ringing : " + m_isSimpleRinging + "\nDouble ringing : " + m_isDoubleRinging + "\nOne bip : " + m_isOneBip;
+        }
+    }
+
     public class UsbChangeEventArgs : EventArgs
     {
         /// <summary>

@@ -50,6 +50,8 @@ namespace DorleLia.Managers
                 // Create one instance of the config manager
                 m_binarySerializer = new BinarySerializer();
 
+                Comhub = new dorlelia.managers.Comhubmanager();
+
                 // Initialize sip engine
                 SipEngine = Singleton<SipEngine>.GetInstance().Initialize();
 

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Windows;
 using DorleLia.Exceptions;
 using DorleLia.Pages;
+using DorleLia.Popups;
 using DorleLia.Tools;
 using System.Windows.Media;
 
@@ -88,7 +89,7 @@ namespace DorleLia.Managers
         /// When the list is full, the oldest popup is removed before the new one is added, so the
         /// count never goes above m_limitSize.
         /// </summary>
-        public void AddNotification(Call call, bool canTransfer)
+        public void AddNotification(Call call, bool canTransfer = false)
         {
             try
             {

@@ -3,7 +3,7 @@ using System.Globalization;
 using System.Text.RegularExpressions;
 using System.Windows.Data;
 
-namespace DorleLia.Pages
+namespace DorleLia.Converter
 {
     public class LoginAddressConverter : IMultiValueConverter
     {

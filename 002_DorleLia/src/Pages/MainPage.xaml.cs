@@ -431,8 +431,6 @@ namespace DorleLia.Pages
                     break;
                 case CallState.Disconnected:
                     break;
-                case CallState.Null:
-                    break;
             }
 
             SelectCallInListview(call);

@@ -174,13 +174,13 @@ namespace DorleLia.Pages
                         // "Wave mapper" is shown under the label "Mixage stereo". SaveParam
                         // reverses this mapping, so both places must use the same two strings.
                         string m_name = item.m_name == "Wave mapper" ? "Mixage stereo" : item.m_name;
-                        if (item.m_deviceType == DeviceType.Capture)
+                        if (item.m_deviceType == DeviceType.INPUT)
                             if (!comboBox_input.Items.Contains(item.m_name))
                                 comboBox_input.Items.Add(m_name);
-                        if (item.m_deviceType == DeviceType.Output)
+                        if (item.m_deviceType == DeviceType.OUTPUT)
                             if (!comboBox_output.Items.Contains(item.m_name))
                                 comboBox_output.Items.Add(m_name);
-                        if (item.m_deviceType == DeviceType.Output)
+                        if (item.m_deviceType == DeviceType.OUTPUT)
                             if (!comboBox_ringing.Items.Contains(item.m_name))
                                 comboBox_ringing.Items.Add(m_name);
 
@@ -340,9 +340,9 @@ namespace DorleLia.Pages
                 string m_name = (string)comboBox_ringing?.SelectedItem == "Mixage stereo" ? "Wave mapper" : (string)comboBox_ringing?.SelectedItem;
                 if (!string.IsNullOrEmpty(m_name))
                 {
-                    Manager.Config.RingingDevice = Manager.Device.GetDeviceByNameFromNAudio(m_name, DeviceType.Output);
+                    Manager.Config.RingingDevice = Manager.Device.GetDeviceByNameFromNAudio(m_name, DeviceType.OUTPUT);
                     if(Manager.Config.RingingDevice != null) Manager.Config.RingingDevice.m_isConnected = true;
-                    Manager.Console.SendMessage(LogLevel.Info, "Le peripherique : " + Manager.Device?.GetDeviceByNameFromNAudio(m_name, DeviceType.Output)?.m_name + " est selectionné pour la sonnerie", LogType.Config);
+                    Manager.Console.SendMessage(LogLevel.Info, "Le peripherique : " + Manager.Device?.GetDeviceByNameFromNAudio(m_name, DeviceType.OUTPUT)?.m_name + " est selectionné pour la sonnerie", LogType.Config);
                 }
                 else
                 {
@@ -357,9 +357,9 @@ namespace DorleLia.Pages
                 m_name = (string)comboBox_output?.SelectedItem == "Mixage stereo" ? "Wave mapper" : (string)comboBox_output?.SelectedItem;
                 if (!string.IsNullOrEmpty(m_name))
                 {
-                    Manager.Config.OutputDevice = Manager.Device.GetDeviceByNameFromNAudio(m_name, DeviceType.Output);
+                    Manager.Config.OutputDevice = Manager.Device.GetDeviceByNameFromNAudio(m_name, DeviceType.OUTPUT);
                     if (Manager.Config.OutputDevice != null) Manager.Config.OutputDevice.m_isConnected = true;
-                    Manager.Console.SendMessage(LogLevel.Info, "Le peripherique : " + Manager.Device?.GetDeviceByNameFromNAudio(m_name, DeviceType.Output)?.m_name + " est selectionné pour le son", LogType.Config);
+                    Manager.Console.SendMessage(LogLevel.Info, "Le peripherique : " + Manager.Device?.GetDeviceByNameFromNAudio(m_name, DeviceType.OUTPUT)?.m_name + " est selectionné pour le son", LogType.Config);
                 }
                 else
                 {
@@ -374,9 +374,9 @@ namespace DorleLia.Pages
                 m_name =(string) comboBox_input?.SelectedItem == "Mixage stereo" ? "Wave mapper" : (string)comboBox_input?.SelectedItem;
                 if (!string.IsNullOrEmpty(m_name))
                 {
-                    Manager.Config.InputDevice = Manager.Device.GetDeviceByNameFromNAudio(m_name, DeviceType.Capture);
+                    Manager.Config.InputDevice = Manager.Device.GetDeviceByNameFromNAudio(m_name, DeviceType.INPUT);
                     if(Manager.Config.InputDevice != null) Manager.Config.InputDevice.m_isConnected = true;
-                    Manager.Console.SendMessage(LogLevel.Info, "Le peripherique : " + Manager.Device?.GetDeviceByNameFromNAudio(m_name, DeviceType.Capture)?.m_name + " est selectionné pour le micro", LogType.Config);
+                    Manager.Console.SendMessage(LogLevel.Info, "Le peripherique : " + Manager.Device?.GetDeviceByNameFromNAudio(m_name, DeviceType.INPUT)?.m_name + " est selectionné pour le micro", LogType.Config);
                 }
                 else
                 {
