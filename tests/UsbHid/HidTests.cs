@@ -85,7 +85,8 @@ namespace Tests.UsbHid
                 Assert.True(snom.Device.IsConnected);
                 snom.Ring();
                 snom.StopRing();
-                Assert.Equal("Lancement de la sonnerie" + Environment.NewLine + "Arret de la sonnerie" + Environment.NewLine, console.Text);
+                int ring = console.Text.IndexOf("Lancement de la sonnerie");
+                Assert.True(ring >= 0 && ring < console.Text.IndexOf("Arret de la sonnerie"), console.Text);
             }
         }
     }

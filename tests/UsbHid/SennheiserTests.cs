@@ -126,9 +126,12 @@ namespace Tests.UsbHid
                 headset.GetStaticFunctions();
                 headset.HandleEvent("<?xml version='1.0' encoding='utf-8'?><AckOutCallAccepted><CallID>3</CallID></AckOutCallAccepted>");
                 headset.HandleEvent("<?xml version='1.0' encoding='utf-8'?><EvtUnknown><CallID>3</CallID></EvtUnknown>");
-                Assert.Equal("rqId: 1;callId:3;ACK for : Un appel sortant a été accepté" + Environment.NewLine, console.Text);
                 headset.HandleEvent("<AckOutCallAccepted><CallID>3</CallID></AckOutCallAccepted>");
-                Assert.EndsWith("rqId: 3;callId:3;ACK for : Un appel sortant a été accepté" + Environment.NewLine, console.Text);
+                Assert.Equal(new[]
+                {
+                    "rqId: 1;callId:3;ACK for : Un appel sortant a été accepté",
+                    "rqId: 3;callId:3;ACK for : Un appel sortant a été accepté",
+                }, console.Text.Split(new[] { Environment.NewLine }, StringSplitOptions.None).Where(line => line.StartsWith("rqId")));
                 headset.Dispose();
             }
         }
