@@ -143,7 +143,7 @@ typedef struct {
 /* State kept in memory. */
 typedef struct {
     int in_use, generation, role, acc_id, state, last_status, media;
-    char local[TEXT], remote[TEXT], contact[TEXT], call_id[128], dtmf[64];
+    char local[TEXT], remote[TEXT], contact[TEXT], call_id[128];
 } call_t;
 typedef struct {
     int in_use, is_default, status, has_password;
@@ -761,8 +761,6 @@ EXPORT int pjsua_call_dial_dtmf(int call_id, const pj_str_t *digits)
     int len = copy_str(text, sizeof(text), digits);
     if (!confirmed(call_id) || g_calls[call_id].media != MEDIA_ACTIVE || len == 0 || strspn(text, "0123456789*#ABCDabcd") != (size_t)len)
         status = E_INVALIDOP;
-    else
-        strncat(g_calls[call_id].dtmf, text, sizeof(g_calls[call_id].dtmf) - strlen(g_calls[call_id].dtmf) - 1);
     pthread_mutex_unlock(&g_lock);
     return status;
 }

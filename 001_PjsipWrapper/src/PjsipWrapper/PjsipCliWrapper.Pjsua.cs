@@ -363,7 +363,7 @@ namespace PjsipWrapper
             if (data == null)
                 return;
             data.dorrivelCallId = data.CallIdStr;
-            if (dorrivelServerIp != null && UriHost(contact) == dorrivelServerIp)
+            if (dorrivelServerIp != null && SIP_URI.Match(contact).Groups[2].Value == dorrivelServerIp)
             {
                 c_wrapper.Answer(callId, 200);
                 DispatchEvent(data, EventIds.IncomingCallForced);
@@ -465,20 +465,13 @@ namespace PjsipWrapper
         }
 
         /// <summary>
-        /// The user and host parts of the SIP URI inside a name-addr.
+        /// The SIP URI inside a name-addr: group 1 its user part, group 2 its host.
         /// </summary>
-        private static void SplitUri(string uri, out string user, out string host)
-        {
-            Match match = Regex.Match(uri ?? "", @"sips?:(?:([^@>;?]*)@)?(\[[^\]]*\]|[^>;?:]*)", RegexOptions.IgnoreCase);
-            user = match.Groups[1].Value;
-            host = match.Groups[2].Value;
-        }
+        private static readonly Regex SIP_URI = new Regex(@"sips?:(?:([^@>;?]*)@)?(\[[^\]]*\]|[^>;?:]*)", RegexOptions.IgnoreCase);
 
-        private static string UriHost(string uri)
+        private string SipAddress(string user)
         {
-            string user, host;
-            SplitUri(uri, out user, out host);
-            return host;
+            return "sip:" + user + "@" + m_domaine;
         }
 
         #endregion
@@ -504,8 +497,7 @@ namespace PjsipWrapper
                 };
                 data.StateMessage = data.CallState;
                 data.Name = DisplayName(data.Uri);
-                string host;
-                SplitUri(data.Uri, out data.Number, out host);
+                data.Number = SIP_URI.Match(data.Uri).Groups[1].Value;
                 remoteContact = FromPjStr(info->remote_contact);
                 lock (m_callStates)
                 {
@@ -602,7 +594,7 @@ namespace PjsipWrapper
             {
                 var config = (pjsua_acc_config*)Alloc(PJSUA_ACC_CONFIG_SIZE, allocations);
                 pjsua_acc_config_default(config);
-                config->id = ToPjStr("sip:" + m_login + "@" + m_domaine, allocations);
+                config->id = ToPjStr(SipAddress(m_login), allocations);
                 config->reg_uri = ToPjStr("sip:" + m_domaine, allocations);
                 if (!string.IsNullOrEmpty(m_proxy))
                 {
@@ -640,7 +632,7 @@ namespace PjsipWrapper
             var allocations = new List<IntPtr>();
             try
             {
-                pj_str_t uri = ToPjStr("sip:" + number + "@" + m_domaine, allocations);
+                pj_str_t uri = ToPjStr(SipAddress(number), allocations);
                 int callId;
                 int status = pjsua_call_make_call(m_accountId, &uri, null, null, null, &callId);
                 if (status == PJ_SUCCESS)
@@ -729,7 +721,7 @@ namespace PjsipWrapper
             var allocations = new List<IntPtr>();
             try
             {
-                pj_str_t dest = ToPjStr("sip:" + number + "@" + m_domaine, allocations);
+                pj_str_t dest = ToPjStr(SipAddress(number), allocations);
                 int status = pjsua_call_xfer(callId, &dest, null);
                 if (status != PJ_SUCCESS)
                     DispatchEvent("[ERROR] Pjsip can't transfer call " + callId + " to " + number + ", status " + status, EventIds.Error);
@@ -831,8 +823,6 @@ namespace PjsipWrapper
                     return;
                 // pjlib keeps using the descriptor while the thread lives, so it is never freed.
                 IntPtr desc = Marshal.AllocHGlobal(PJ_THREAD_DESC_SIZE);
-                for (int i = 0; i < PJ_THREAD_DESC_SIZE; i++)
-                    Marshal.WriteByte(desc, i, 0);
                 IntPtr threadName = Marshal.StringToHGlobalAnsi(name);
                 IntPtr thread;
                 int status = pj_thread_register(threadName, desc, &thread);

@@ -31,10 +31,6 @@ namespace DorleLia.Managers
             m_isOneBip = isOneBip;
         }
 
-        public Call Call
-        { get { return m_call; } }
-        public bool IsSimpleRinging
-        { get { return m_isSimpleRinging; } }
         public bool IsDoubleRinging
         { get { return m_isDoubleRinging; } }
         public bool IsOneBip

@@ -13,14 +13,12 @@ namespace DorleLia.Popups
     public partial class CallIncomingPopup : Window
     {
         private readonly Call m_call;
-        private readonly bool m_canTransfer;
         private bool m_disposed;
 
         public CallIncomingPopup(Call call, bool canTransfer)
         {
             InitializeComponent();
             m_call = call;
-            m_canTransfer = canTransfer;
 
             textBlock_name.Text = call.CallerName;
             textBlock_number.Text = call.CallerNumber;
