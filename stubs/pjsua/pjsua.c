@@ -256,7 +256,7 @@ static int default_acc(void)
     return -1;
 }
 
-/* The value of a header line ("From: value"), or NULL. */
+/* 1 with the value of a header line ("From: value") in out, else 0. */
 static int header(const char *msg, const char *name, char *out, size_t size)
 {
     size_t name_len = strlen(name);

@@ -861,7 +861,7 @@ namespace PjsipWrapper
             catch (Exception e)
             {
                 DispatchEvent("[ERROR] Pjsip can't set the volume : " + e, EventIds.Error);
-                return PJ_FALSE;
+                return -1;
             }
         }
 

@@ -36,7 +36,7 @@ namespace DorleLia.Tools
             IntPtr buffer = Marshal.AllocHGlobal(filter.dbcc_size);
             try
             {
-                Marshal.StructureToPtr(filter, buffer, true);
+                Marshal.StructureToPtr(filter, buffer, false);
                 RegisterDeviceNotification(hwnd, buffer, DEVICE_NOTIFY_WINDOW_HANDLE);
             }
             finally
