@@ -35,7 +35,10 @@ namespace DorleLia.Managers
             try
             {
                 // Guard so repeated Initialize or Restart calls do not create services or attach
-                // event handlers twice.
+                // event handlers twice; only a SIP engine disposed since (after a failed
+                // registration) is initialized again, with a fresh wrapper and its handlers.
+                if (Initialized && !SipEngine.IsInitialized)
+                    SipEngine = Singleton<SipEngine>.GetInstance().Initialize();
                 if (Initialized){ return; }
                 Initialized = true;
 
