@@ -77,5 +77,15 @@ namespace usbHID
                 return false;
             }
         }
+
+        /// <summary>
+        /// Releases the device. A read still waiting on it ends the read loop when it returns.
+        /// </summary>
+        public void Close()
+        {
+            m_stream?.Dispose();
+            m_stream = null;
+            IsConnected = false;
+        }
     }
 }

@@ -39,7 +39,8 @@ namespace usbHID
                 var isArray = gn.HasElements && (gn.Elements().Count() > 1 && gn.Elements().All(e => e.Name.LocalName.ToLower() == gn.Elements().First().Name.LocalName.ToLower()) || gn.Name.LocalName.ToLower() == pluralizationService.Pluralize(gn.Elements().First().Name.LocalName).ToLower());
                 var elementList = !isArray ? new List<XElement>() { gn } : gn.Elements().ToList();
 
-                List<object> values = new List<object>();
+                // Each value goes to its element's place, so a list keeps document order.
+                List<object> values = new List<object>(new object[elementList.Count]);
                 elementList
                     .AsParallel()
                     .ForAll(i =>
@@ -49,13 +50,12 @@ namespace usbHID
                         var value = i.HasElements ? ConvertFromFile(null, i) : i.Value.Trim();
                         lock (values)
                         {
-                            values.Add(value);
+                            values[elementList.IndexOf(i)] = value;
                         }
                     });
                 lock (result)
                 {
-                    // List order follows the order in which the parallel adds finish, not document
-                    // order. A non-list element keeps its single value.
+                    // A non-list element keeps its single value.
                     result[gn.Name.LocalName] = isArray ? values : values.FirstOrDefault();
                 }
             });
@@ -86,8 +86,8 @@ namespace usbHID
             {
                 var isArray = gn.HasElements && (gn.Elements().Count() > 1 && gn.Elements().All(e => e.Name.LocalName.ToLower() == gn.Elements().First().Name.LocalName.ToLower()) || gn.Name.LocalName.ToLower() == pluralizationService.Pluralize(gn.Elements().First().Name.LocalName).ToLower());
                 var elementList = !isArray ? new List<XElement>() { gn } : gn.Elements().ToList();
-                var values = new List<object>();
-                elementList.AsParallel().ForAll(i => { var value = i.HasElements ? ConvertFromString(null, i) : i.Value.Trim(); lock (values) { values.Add(value); } });
+                var values = new List<object>(new object[elementList.Count]);
+                elementList.AsParallel().ForAll(i => { var value = i.HasElements ? ConvertFromString(null, i) : i.Value.Trim(); lock (values) { values[elementList.IndexOf(i)] = value; } });
                 lock (result)
                 {
                     result[gn.Name.LocalName] = isArray ? values : values.FirstOrDefault();

@@ -43,7 +43,21 @@ namespace Tests.UsbHid
             Assert.Equal(new byte[] { 4, 0 }, reports[0]);
             Assert.Equal(new byte[] { 6, 0 }, reports[1]);
             Assert.False(headset.Device.IsConnected);
+            // Opened again once the device is gone, it is read again from the start.
+            Assert.True(headset.Open());
+            Assert.True(Wait.Until(() => { lock (reports) return reports.Count == 6; }));
+            Assert.Equal(new byte[] { 4, 0 }, reports[3]);
             headset.Dispose();
+        }
+
+        [Fact]
+        public void DisposeReleasesTheDevice()
+        {
+            var headset = new Sennheiser();
+            Assert.True(headset.Device.Open(Info(m_deviceFile)));
+            headset.Dispose();
+            Assert.False(headset.Device.IsConnected);
+            using (new FileStream(m_deviceFile, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }
         }
 
         [Fact]
@@ -87,6 +101,9 @@ namespace Tests.UsbHid
                 snom.StopRing();
                 int ring = console.Text.IndexOf("Lancement de la sonnerie");
                 Assert.True(ring >= 0 && ring < console.Text.IndexOf("Arret de la sonnerie"), console.Text);
+                ((IDisposable)snom).Dispose();
+                Assert.False(snom.Device.IsConnected);
+                using (new FileStream(m_deviceFile, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }
             }
         }
     }

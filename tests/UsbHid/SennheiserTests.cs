@@ -1,6 +1,10 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 using SennheiserSdk;
 using usbHID.Constructor;
 using Xunit;
@@ -40,6 +44,13 @@ namespace Tests.UsbHid
 
     public class SennheiserTests
     {
+        private static void WriteSdkConfig(string xml)
+        {
+            var path = ConstructorFiles.SENNHEISER_SDK_CONFIG.Replace('\\', Path.DirectorySeparatorChar);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, xml);
+        }
+
         [Fact]
         public void HandshakeRegistersThenLogsIn()
         {
@@ -106,6 +117,37 @@ namespace Tests.UsbHid
         }
 
         [Fact]
+        public void MessagesSentTogetherOrInPiecesAreEachHandledOnce()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            WriteSdkConfig($"<SDKCore><PortNumber>{((IPEndPoint)listener.LocalEndpoint).Port}</PortNumber></SDKCore>");
+            using (var console = new ConsoleCapture())
+            {
+                var headset = new Sennheiser();
+                int accepted = 0, ended = 0;
+                headset.OnAcceptIncomingCall += () => accepted++;
+                headset.OnEndCall += () => ended++;
+                headset.Init();
+                headset.Connect();
+                using (var helper = listener.AcceptSocket())
+                {
+                    const string declaration = "<?xml version='1.0' encoding='utf-8'?>";
+                    helper.Send(Encoding.UTF8.GetBytes(declaration + "<EvtInCallAccepted><CallID>5</CallID></EvtInCallAccepted>"
+                        + declaration + "<EvtCallEnded><CallID>5</CallID></EvtCallEnded>"));
+                    Assert.True(Wait.Until(() => accepted == 1 && ended == 1), console.Text);
+                    helper.Send(Encoding.UTF8.GetBytes(declaration + "<EvtCallEnded><Call"));
+                    Thread.Sleep(200);
+                    helper.Send(Encoding.UTF8.GetBytes("ID>6</CallID></EvtCallEnded>"));
+                    Assert.True(Wait.Until(() => ended == 2), console.Text);
+                    Assert.Contains("callId:6;ACK for : l'appel a bien été raccroché depuis le casque", console.Text);
+                }
+                headset.Dispose();
+                listener.Stop();
+            }
+        }
+
+        [Fact]
         public void DisposeClosesTheSocketAndEndsTheListeningLoop()
         {
             using (var session = new SdkSession())
@@ -139,9 +181,7 @@ namespace Tests.UsbHid
         [Fact]
         public void ConfigWithoutPortNumberMakesConnectPrintTheError()
         {
-            var path = ConstructorFiles.SENNHEISER_SDK_CONFIG.Replace('\\', Path.DirectorySeparatorChar);
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.WriteAllText(path, "<SDKCore><Version>1</Version></SDKCore>");
+            WriteSdkConfig("<SDKCore><Version>1</Version></SDKCore>");
             using (var console = new ConsoleCapture())
             {
                 var headset = new Sennheiser();

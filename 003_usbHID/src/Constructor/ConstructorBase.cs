@@ -31,10 +31,11 @@ namespace usbHID.Constructor
             Device = new HIDDev();
             m_stopReadStream = true;
             m_handleFunctions = new List<Tuple<DeviceAttribute, MethodInfo>>();
-            // The thread is created once and started in Open. A Thread can be started only once,
-            // so a second Open throws.
+            // The thread is started in Open. It is a background thread, so a read still waiting on
+            // the device does not keep the process alive.
             m_ThreadReadData = new Thread(new ThreadStart(ReadStream));
             m_ThreadReadData.Name = "HidDeviceThread";
+            m_ThreadReadData.IsBackground = true;
         }
 
         public abstract void Ring();
@@ -99,9 +100,18 @@ namespace usbHID.Constructor
         /// <returns>state of the connection</returns>
         public virtual bool Open()
         {
-            // The read thread is started whatever the open result is.
+            // The read thread is started whatever the open result is. A Thread can be started only
+            // once, so a reopen after the read loop has ended starts a new one; a loop still
+            // running goes on reading the reopened device.
             var result = Device.Open(m_deviceInfo);
-            m_ThreadReadData.Start();
+            if (m_ThreadReadData.ThreadState.HasFlag(ThreadState.Stopped))
+            {
+                m_ThreadReadData = new Thread(new ThreadStart(ReadStream));
+                m_ThreadReadData.Name = "HidDeviceThread";
+                m_ThreadReadData.IsBackground = true;
+            }
+            if (!m_ThreadReadData.IsAlive)
+                m_ThreadReadData.Start();
             return result;
         }
     }

@@ -1,5 +1,6 @@
 using System;
 using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -55,7 +56,8 @@ namespace usbHID.Constructor
             // logs the exception.
             m_port = Convert.ToInt32(m_configFile.PortNumber);
         }
-        public void Connect()
+        /// <returns>false when the port can't be read or the helper refuses the connection</returns>
+        public bool Connect()
         {
             try
             {
@@ -63,26 +65,44 @@ namespace usbHID.Constructor
                 m_socket.Connect("127.0.0.1", m_port);
                 // Incoming messages are handled on a pool task for as long as the socket works.
                 Task.Factory.StartNew(ListenMessage);
+                return true;
             }
             catch (Exception ex)
             {
                 Console.WriteLine(ex.ToString());
+                return false;
             }
         }
+        /// <summary>
+        /// One message: an optional XML declaration, then one whole or self-closed root element.
+        /// </summary>
+        private static readonly Regex MessageRegex = new Regex(@"^\s*(<\?xml[^>]*>)?\s*<([a-zA-Z]+)[^>]*?(/>|>.*?</\2>)", RegexOptions.Singleline);
         public void ListenMessage()
         {
             try
             {
-                // Polls Available without blocking. Each chunk received is handled as one message.
-                // The loop ends only when a socket call throws, for example after Dispose.
+                // Polls Available without blocking. A chunk can hold several messages or a part of
+                // one, so the received text is kept until it holds a whole message, and each whole
+                // message is handled on its own. The loop ends only when a socket call throws, for
+                // example after Dispose.
+                var decoder = Encoding.UTF8.GetDecoder();
+                var pending = "";
                 while (true)
                 {
                     var nbBytesAvailable = 0;
                     if ((nbBytesAvailable = m_socket.Available) != 0)
                     {
                         var buffer = new Byte[nbBytesAvailable];
-                        m_socket.Receive(buffer);
-                        HandleEvent(Encoding.UTF8.GetString(buffer));
+                        var received = m_socket.Receive(buffer);
+                        var chars = new char[decoder.GetCharCount(buffer, 0, received)];
+                        decoder.GetChars(buffer, 0, received, chars, 0);
+                        pending += new string(chars);
+                        Match message;
+                        while ((message = MessageRegex.Match(pending)).Success)
+                        {
+                            pending = pending.Substring(message.Length);
+                            HandleEvent(message.Value);
+                        }
                     }
                 }
             }
@@ -91,18 +111,21 @@ namespace usbHID.Constructor
                 Console.WriteLine(ex.ToString());
             }
         }
-        public void Send(string data)
+        /// <returns>false when the message could not be sent</returns>
+        public bool Send(string data)
         {
             try
             {
                 // The message text was built with the current ID before this increment, so the new
                 // value goes into the next request.
-                m_requestId++;
+                Interlocked.Increment(ref m_requestId);
                 m_socket.Send(Encoding.UTF8.GetBytes(data));
+                return true;
             }
             catch (Exception ex)
             {
                 Console.WriteLine(ex.ToString());
+                return false;
             }
         }
         public void HandleEvent(string data)
@@ -122,8 +145,8 @@ namespace usbHID.Constructor
                 }
             }
             // Advances the request ID for every received message, whether or not a handler
-            // matched.
-            m_requestId++;
+            // matched. The listener task and the sending thread both advance it.
+            Interlocked.Increment(ref m_requestId);
         }
         public void RegisterApp()
         {
@@ -288,8 +311,8 @@ namespace usbHID.Constructor
         }
         #endregion
         /// <summary>
-        /// Runs once. It clears subscribers and closes the socket, and the next socket call in
-        /// ListenMessage then throws, which ends that loop.
+        /// Runs once. It closes the HID device, clears subscribers and closes the socket, and the
+        /// next socket call in ListenMessage then throws, which ends that loop.
         /// </summary>
         protected virtual void Dispose(bool disposing)
         {
@@ -297,6 +320,7 @@ namespace usbHID.Constructor
             {
                 if (disposing)
                 {
+                    Device.Close();
                 }
                 m_initialized = false;
                 OnAcceptIncomingCall = null;

@@ -50,6 +50,7 @@ namespace usbHID.Constructor
             {
                 if (disposing)
                 {
+                    Device.Close();
                 }
                 disposedValue = true;
             }
