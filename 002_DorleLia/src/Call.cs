@@ -113,8 +113,7 @@ namespace DorleLia
                     NameIsEmpty = Visibility.Collapsed;
                     NumberFontSize = 14;
                 }
-                // The change is announced as CallerId, the same name CallerNumber uses.
-                OnPropertyChanged(new PropertyChangedEventArgs("CallerId"));
+                OnPropertyChanged(new PropertyChangedEventArgs("CallerName"));
             }
         }
         public String CallerNumber
@@ -124,7 +123,7 @@ namespace DorleLia
             set
             {
                 m_numberCaller = value;
-                OnPropertyChanged(new PropertyChangedEventArgs("CallerId"));
+                OnPropertyChanged(new PropertyChangedEventArgs("CallerNumber"));
 
             }
         }
@@ -145,7 +144,7 @@ namespace DorleLia
             set
             {
                 m_pjsipCallId = value;
-                OnPropertyChanged(new PropertyChangedEventArgs("CallId"));
+                OnPropertyChanged(new PropertyChangedEventArgs("PjsipCallId"));
             }
         }
         public string CallTimerHold
@@ -282,7 +281,7 @@ namespace DorleLia
             set
             {
                 m_dialHistory = value;
-                OnPropertyChanged(new PropertyChangedEventArgs("dialHistory"));
+                OnPropertyChanged(new PropertyChangedEventArgs("DialHistory"));
             }
         }
         public string TbCallId

@@ -58,10 +58,10 @@ namespace DorleLia
         {
             get
             {
-                uint vol = 0;
+                float vol = 0;
                 DispatchThreadPjsipAsync(() =>
                 {
-                    vol = Wrapper.GetVolumeAudioOutput() / 100;
+                    vol = Wrapper.GetVolumeAudioOutput() / 100f;
                 }, false);
                 return vol;
             }
@@ -80,10 +80,10 @@ namespace DorleLia
         {
             get
             {
-                uint vol = 0;
+                float vol = 0;
                 DispatchThreadPjsipAsync(() =>
                 {
-                    vol = Wrapper.GetVolumeAudioInput() / 100;
+                    vol = Wrapper.GetVolumeAudioInput() / 100f;
                 }, false);
                 return vol;
             }
@@ -131,12 +131,13 @@ namespace DorleLia
         /// </summary>
         public void DispatchThreadPjsipAsync(Action method, bool async = true)
         {
-            // The counter only supplies the names under which the threads are registered.
-            this.m_pjsipThreadCounter += 1;
+            // The counter only supplies the names under which the threads are registered. UI and
+            // library threads both dispatch, so each takes its own number.
+            int threadNumber = Interlocked.Increment(ref this.m_pjsipThreadCounter);
 
             var t = new Thread(() =>
             {
-                this.Wrapper.RegisterThread(Convert.ToString(this.m_pjsipThreadCounter));
+                this.Wrapper.RegisterThread(Convert.ToString(threadNumber));
 
                 try
                 {
@@ -149,7 +150,7 @@ namespace DorleLia
             });
             t.IsBackground = true;
             t.Priority = ThreadPriority.Highest;
-            t.Name = Convert.ToString(this.m_pjsipThreadCounter);
+            t.Name = Convert.ToString(threadNumber);
             t.Start();
 
             // The Join result is ignored, so a wait that timed out looks the same to the caller as
@@ -470,11 +471,13 @@ namespace DorleLia
 
         /// <summary>
         /// Deletes softphone calls whose PJSIP id is absent from PJSIP's active calls. Calls that
-        /// are already deleted are skipped.
+        /// are already deleted are skipped, and nothing is deleted when PJSIP's list can't be read.
         /// </summary>
         public void SyncPjsipCallAndSoftphoneCall()
         {
             List<DataWrapper> callListFromPjsip = GetActiveCallsPjsip();
+            if (callListFromPjsip == null)
+                return;
             foreach (Call callFromSoftphone in Manager.Call.CallList)
             {
                 bool worked = false;
@@ -579,7 +582,7 @@ namespace DorleLia
             {
                 if (Manager.Config.InputDevice == null || Manager.Config.OutputDevice == null)
                 {
-                    if (Manager.Config.DefautOutput != null || Manager.Config.DefautInput != null) {
+                    if (Manager.Config.DefautOutput == null && Manager.Config.DefautInput == null) {
                         Manager.Console.SendMessage(LogLevel.Error, "Aucun microphone est disponible, c'est donc impossible de passer un appel", LogType.App);
                         return null;
                     }
@@ -590,7 +593,6 @@ namespace DorleLia
                 DispatchThreadPjsipAsync(() =>
                 {
                     int callId = Wrapper.MakeCall(number);
-                    CallHoldAllExcept(callId);
                     if (callId == -1)
                     {
                         call = null;
@@ -598,6 +600,7 @@ namespace DorleLia
                     }
                     else
                     {
+                        CallHoldAllExcept(callId);
                         call = new Call(callId)
                         {
                             CallerNumber = number,

@@ -380,7 +380,7 @@ namespace DorleLia.Managers
                 List<string> m_deviceNameList = new List<string>();
 
                 // This local enumerator is separate from the field and is used only for this
-                // listing.
+                // listing, then released.
                 MMDeviceEnumerator deviceEnum = new MMDeviceEnumerator();
                 Manager.Console.SendMessage(LogLevel.Debug, "La recherche des devices a été lancé avec comme resultat : ", LogType.Device);
 
@@ -407,6 +407,7 @@ namespace DorleLia.Managers
                         m_deviceNameList.Add(n + "$" + device.ID);
                     }
                 }
+                deviceEnum.Dispose();
 
                 // On recupere le nom complet généré par l'API
                 foreach (DeviceInfo d in m_devicesListNAudio)

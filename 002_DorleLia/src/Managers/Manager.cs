@@ -40,7 +40,6 @@ namespace DorleLia.Managers
                 if (Initialized && !SipEngine.IsInitialized)
                     SipEngine = Singleton<SipEngine>.GetInstance().Initialize();
                 if (Initialized){ return; }
-                Initialized = true;
 
                 disposedValue = false;
                 // The console is created before everything else because the services and the catch
@@ -72,6 +71,9 @@ namespace DorleLia.Managers
                 Ringing.OnRingingChangeState += Ringing_OnRingingChangeState;
 
                 Device.OnUsbDeviceChanged += Device_OnUsbDeviceChanged;
+
+                // Set only once everything is built, so an Initialize that threw runs again in full.
+                Initialized = true;
             }
             catch (Exception e)
             {
@@ -114,10 +116,13 @@ namespace DorleLia.Managers
             {
                 Device.SearchDevices(false);
                 // The flag is raised only for the duration of ShowDevices and cleared again inside
-                // the same lock.
-                MainWindow.m_paramPage.m_byPassLockedBtn = true;
-                MainWindow.m_paramPage?.ShowDevices();
-                MainWindow.m_paramPage.m_byPassLockedBtn = false;
+                // the same lock. Before the parameter page exists there is nothing to refresh.
+                if (MainWindow.m_paramPage != null)
+                {
+                    MainWindow.m_paramPage.m_byPassLockedBtn = true;
+                    MainWindow.m_paramPage.ShowDevices();
+                    MainWindow.m_paramPage.m_byPassLockedBtn = false;
+                }
 
                 Console.SendMessage(LogLevel.Info, "On usb device state change : " + e.ToString(),
                     LogType.Device);

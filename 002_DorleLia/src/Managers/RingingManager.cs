@@ -100,7 +100,9 @@ namespace DorleLia.Managers
 
             m_ringingLoop = Task.Factory.StartNew(async () =>
             {
-                Thread.CurrentThread.Name = "MakeRinging()";
+                // A pool thread keeps its name, and a name can be set only once.
+                if (Thread.CurrentThread.Name == null)
+                    Thread.CurrentThread.Name = "MakeRinging()";
                 m_ringingLoopStart = true;
 
                 Manager.Console.SendMessage(LogLevel.Call, "Lancement de la sonnerie", LogType.Ringing);
@@ -163,11 +165,12 @@ namespace DorleLia.Managers
 					}
 
                     // The state loop waits on this flag before it raises the next event, so it
-                    // must go false once playback has stopped.
+                    // must go false once playback has stopped, or has failed.
                     m_ringingLoopStart = false;
                 }
                 catch (Exception e)
                 {
+                    m_ringingLoopStart = false;
                     Manager.Console.SendMessage(LogLevel.Debug, e.ToString(), LogType.Ringing);
                 }
             });
@@ -304,7 +307,7 @@ namespace DorleLia.Managers
 
 					// During a call, the config decides between a looping double-call ring and a
 					// single beep; the last event argument is true only for the beep.
-					if (((callInComExist | callOutboundExist) && (m_needToBeChanged && m_doubleCallRing)) && Manager.Config.RingingDuringCallType == RingDuringCallType.MultipleBip)
+					if (((callInComExist | callOutboundExist) && (m_needToBeChanged && m_doubleCallRing)) && Manager.Config?.RingingDuringCallType == RingDuringCallType.MultipleBip)
 					{
 						m_stopRinging = false;
 						m_simpleCallRing = false;
@@ -314,7 +317,7 @@ namespace DorleLia.Managers
 						Manager.Console.SendMessage(LogLevel.Call, "Lancement de la sonnerie sur double appels", LogType.Ringing);
 						RaiseRingingChangeState(new RingingEventArgs(calls.First(), m_simpleCallRing, m_doubleCallRing, false));
 					}
-					else if (((callInComExist | callOutboundExist) && (m_needToBeChanged && m_doubleCallRing)) && Manager.Config.RingingDuringCallType == RingDuringCallType.OneBip)
+					else if (((callInComExist | callOutboundExist) && (m_needToBeChanged && m_doubleCallRing)) && Manager.Config?.RingingDuringCallType == RingDuringCallType.OneBip)
 					{
 						m_stopRinging = false;
 						m_simpleCallRing = false;

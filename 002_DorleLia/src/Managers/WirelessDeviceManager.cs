@@ -41,9 +41,11 @@ namespace DorleLia.Managers
                 // launch duplicates. A missing executable ends in the catch and is only logged.
                 if (pname != null && pname.Length == 0)
                 {
-                    Process.Start(filePath);
+                    Process.Start(filePath)?.Dispose();
                     Manager.Console.SendMessage(LogLevel.Debug, "Sennheiser sdk started", LogType.App);
                 }
+                foreach (Process process in pname)
+                    process.Dispose();
             }
             catch (Exception)
             {

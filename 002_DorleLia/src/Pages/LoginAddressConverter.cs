@@ -17,8 +17,8 @@ namespace DorleLia.Converter
             if (string.IsNullOrEmpty(r))
             {
                 // Without such an address, keeps the leading alphanumeric label, e.g. "pbx" from
-                // "pbx.example.org"; yields "" when the text starts otherwise.
-                host = new Regex("^([a-zA-Z0-9]+).").Match((string)values[1]).Groups[1].ToString();
+                // "pbx.example.org" or from "pbx"; yields "" when the text starts otherwise.
+                host = new Regex("^([a-zA-Z0-9]+)").Match((string)values[1]).Groups[1].ToString();
             }
             else
             {

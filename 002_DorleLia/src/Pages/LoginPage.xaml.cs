@@ -220,11 +220,13 @@ namespace DorleLia.Pages
                                     return;
                                 }
 
-                                // On failure prov is null, and ThrowProvisioningError has already
-                                // queued the message and the reset of the login view.
-                                StartProvisioning(username, password, sipDomane, out provisioning);
+                                // The download runs on a pool thread, so the window stays live and
+                                // Annuler can be pressed. On failure prov is null, and
+                                // ThrowProvisioningError has already queued the message and the
+                                // reset of the login view. After Annuler the login goes no further.
+                                await Task.Run(() => StartProvisioning(username, password, sipDomane, out provisioning));
 
-                                if (provisioning != null)
+                                if (provisioning != null && m_tryConnexion)
                                 {
                                     if(cfgApp.Profiles == null)
                                         cfgApp.Profiles = new ObservableCollection<Profile>();
@@ -272,7 +274,7 @@ namespace DorleLia.Pages
                                     // cleared.
                                     if ((Profile)ComboboxProfiles.SelectedItem != null || cfgApp.Profiles.FirstOrDefault(pro => pro.Login == ComboboxProfiles.Text) != null)
                                         cfgApp.LastProfileUsed                  = ((Profile)ComboboxProfiles.SelectedItem)?.Id ?? cfgApp.Profiles.First(pro => pro.Login == ComboboxProfiles.Text)?.Id;
-                                    else if(needToSave)
+                                    else if(needToSave && result == MessageBoxResult.Yes)
                                         cfgApp.LastProfileUsed                  = m_profileList.Count > 0 ? m_profileList.Last().Id : null;
                                     else
                                         cfgApp.LastProfileUsed                  = null;
@@ -281,8 +283,8 @@ namespace DorleLia.Pages
                                     // Get data from provisioning file
                                     Manager.Console.SendMessage(LogLevel.Debug, "Reading provisioning file and initialize variables to trying sip connection", LogType.Prov);
                                     // These keys must exist with the cast types. A missing key or
-                                    // a type mismatch throws into the catch below, which only logs
-                                    // at debug level.
+                                    // a type mismatch throws into the catch below, which logs it
+                                    // and gives the login view back.
                                     cfgApp.Username_zoiper                      = (string)(provisioning as dynamic)["phone_authname"];
                                     cfgApp.PasswordProvisioning                 = (string)(provisioning as dynamic)["phone_password"];
                                     cfgApp.Port                                 = (int)(provisioning as dynamic)["sip_proxy_port"];
@@ -310,6 +312,9 @@ namespace DorleLia.Pages
                             catch (Exception ex)
                             {
                                 Manager.Console.SendMessage(LogLevel.Debug, "An error has occurred during connection : " + ex, LogType.Prov);
+                                m_tryConnexion = false;
+                                ShowSplashLoader();
+                                UnlockGui(true);
                             }
                         });
                     }
@@ -401,7 +406,7 @@ namespace DorleLia.Pages
                         // Add the config profile to the databinding
                         this.Dispatcher.Invoke(() =>
                         {
-                            m_profileList               = Manager.Config.Profiles;
+                            m_profileList               = Manager.Config.Profiles ?? new ObservableCollection<Profile>();
                             ComboboxProfiles.ItemsSource= m_profileList;
                         });
 
@@ -676,11 +681,12 @@ namespace DorleLia.Pages
              
         /// <summary>
         /// Manager is disposed first, and ShowSplashLoader then disposes the SIP engine again while
-        /// restoring the login view.
+        /// restoring the login view. A SIP initialisation still running is not disposed, since
+        /// only a finished task can be.
         /// </summary>
         private void Button_Click_cancel_connection(object sender, RoutedEventArgs e)
         {
-            if (PjsipThreadConnection != null)
+            if (PjsipThreadConnection != null && PjsipThreadConnection.IsCompleted)
                 PjsipThreadConnection.Dispose();
             Manager.Dispose();
 

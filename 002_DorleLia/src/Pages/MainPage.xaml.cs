@@ -137,8 +137,8 @@ namespace DorleLia.Pages
                                 m_connectionUnreachable.Start();
                                 m_connectionUnreachable_start = (int)DateTime.UtcNow.Subtract(new DateTime(1970, 1, 1)).TotalSeconds;
                                 m_connectionUnreachable.AutoReset = true;
-                                // Adds one more subscription per non-"ok" report; only the "ok"
-                                // case removes one.
+                                // Detached first, so reports in a row keep a single subscription.
+                                m_connectionUnreachable.Elapsed -= M_connectionUnreachable_Elapsed;
                                 m_connectionUnreachable.Elapsed += M_connectionUnreachable_Elapsed;
 
                                 MainWindow.m_mainPage.textBox_status.Foreground = (SolidColorBrush)new BrushConverter().ConvertFrom("#FFE24545");
@@ -325,10 +325,12 @@ namespace DorleLia.Pages
 
         private bool CheckCanonicalNumber()
         {
-            // Allowed characters are digits, '+', '*', '#' and '|' (the '|' inside the class is a
-            // literal); an empty string passes.
-            if (Regex.IsMatch(textBox_number.Text, @"^[+|\*|#|0-9]*$"))
+            // Allowed characters are digits, '+', '*' and '#'; an empty string passes.
+            if (Regex.IsMatch(textBox_number.Text, @"^[+*#0-9]*$"))
                 return false;
+            // The error text already shown keeps its own pending restore of the user's input.
+            if (textBox_number.Text == "Numéro invalide")
+                return true;
 
             // Captured before the error text replaces it, so the user's input comes back after 2
             // seconds.

@@ -38,6 +38,10 @@ namespace DorleLia.Pages
         private MMDevice m_outRingingDeviceRender;
         private bool m_testSound;
         private bool m_configModified = false;
+        /// <summary>
+        /// A ringing file chosen but not yet saved; Save writes it to the config, Cancel drops it.
+        /// </summary>
+        private string m_ringingFileUri;
         public bool m_byPassLockedBtn = false;
 
         public ParamPage()
@@ -65,6 +69,7 @@ namespace DorleLia.Pages
             try
             {
                 Manager.Console.SendMessage(LogLevel.Debug, "Chargement des parametre pour l'affichage", LogType.Config);
+                m_ringingFileUri = null;
 
                 comboBox_input.SelectedItem = Manager.Config?.InputDevice?.m_name;
                 comboBox_output.SelectedItem = Manager.Config?.OutputDevice?.m_name;
@@ -102,8 +107,8 @@ namespace DorleLia.Pages
         /// Polls the three endpoint peak meters on the UI thread and maps each 0..1 peak onto the
         /// 0..100 progress bars. A peak of 0.374 shows as 37. The loop yields for about 10 ms per
         /// pass and ends only when the static m_RenderVolumeRun is cleared. Because that flag is
-        /// static, one flag controls every ParamPage instance. Any exception ends the loop without
-        /// being logged.
+        /// static, one flag controls every ParamPage instance. Any exception ends the loop and is
+        /// logged.
         /// </summary>
         private async void RenderVolume()
         {
@@ -148,8 +153,9 @@ namespace DorleLia.Pages
                 GC.KeepAlive(m_outDeviceRender);
                 GC.KeepAlive(m_outRingingDeviceRender);
             }
-            catch (Exception)
+            catch (Exception exception)
             {
+                Manager.Console.SendMessage(LogLevel.Error, "The level meters stopped : " + exception, LogType.Device);
             }
         }
 
@@ -334,6 +340,7 @@ namespace DorleLia.Pages
                 m_configModified = false;
                 UnlockSaveAndCancel(false);
                 Manager.Config.UsePersonalRinging = checkBox_use_personal_ringing.IsChecked == true;
+                if (m_ringingFileUri != null) Manager.Config.RingingFileUri = m_ringingFileUri;
                 Manager.Config.RingingDuringCallType = (RingDuringCallType) combobox_ringDuringCall.SelectedIndex;
                 // "Mixage stereo" is only a display label for the "Wave mapper" device. It is
                 // mapped back here, because lookups go by the NAudio name.
@@ -392,11 +399,11 @@ namespace DorleLia.Pages
                 {
                     // The per-user Run key starts the executable at logon. Its value holds the
                     // path of the running assembly.
-                    RegistryKey rk = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true);
-                    if (checkBox_startWithWindows.IsChecked != null && (bool) checkBox_startWithWindows.IsChecked)
-                        rk?.SetValue("Dorrivel Softphone", Assembly.GetExecutingAssembly().Location);
-                    else
-                        rk?.DeleteValue("Dorrivel Softphone", false);
+                    using (RegistryKey rk = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true))
+                        if (checkBox_startWithWindows.IsChecked != null && (bool) checkBox_startWithWindows.IsChecked)
+                            rk?.SetValue("Dorrivel Softphone", Assembly.GetExecutingAssembly().Location);
+                        else
+                            rk?.DeleteValue("Dorrivel Softphone", false);
                 }
                 catch (Exception exception)
                 {
@@ -471,6 +478,8 @@ namespace DorleLia.Pages
         /// </summary>
         private void Button_playtest_OnClick(object sender, RoutedEventArgs e)
         {
+            WaveFileReader wavFile = null;
+            WaveOutEvent wavOut = null;
             try
             {
                 // m_testSound blocks a second test while one plays. It is cleared in
@@ -487,7 +496,7 @@ namespace DorleLia.Pages
                 // The custom file replaces the built-in ring only when UsePersonalRinging is
                 // explicitly true. In either case the path must exist, or nothing plays.
                 if (Manager.Config.UsePersonalRinging != null && (bool)Manager.Config.UsePersonalRinging)
-                    uri = Manager.Config?.RingingFileUri;
+                    uri = m_ringingFileUri ?? Manager.Config?.RingingFileUri;
 
                 if (!File.Exists(uri))
                 {
@@ -496,8 +505,8 @@ namespace DorleLia.Pages
                     return;
                 }
 
-                WaveFileReader wavFile = new WaveFileReader(uri);
-                WaveOutEvent wavOut = new WaveOutEvent
+                wavFile = new WaveFileReader(uri);
+                wavOut = new WaveOutEvent
                 {
                     DeviceNumber = Manager.Config?.OutputDevice?.m_idNAudio ?? -1,
                 };
@@ -523,11 +532,15 @@ namespace DorleLia.Pages
             catch (Exception exception)
             {
                 Manager.Console.SendMessage(LogLevel.Error, exception.Source, LogType.App);
+                wavOut?.Dispose();
+                wavFile?.Dispose();
             }
         }
 
         private void Button_playtestRing_OnClick(object sender, RoutedEventArgs e)
         {
+            WaveFileReader wavFile = null;
+            WaveOut wavOut = null;
             try
             {
                 if (m_testSound) return;
@@ -542,7 +555,7 @@ namespace DorleLia.Pages
 
                 Manager.Console.SendMessage(LogLevel.Info, "Test audio on device : " + Manager.Config?.RingingDevice?.m_name, LogType.App);
                 if (Manager.Config.UsePersonalRinging != null && (bool)Manager.Config.UsePersonalRinging)
-                    uri = Manager.Config?.RingingFileUri;
+                    uri = m_ringingFileUri ?? Manager.Config?.RingingFileUri;
                 if (!File.Exists(uri))
                 {
                     Manager.Console.SendMessage(LogLevel.Info, "Bad ringing file path !", LogType.App);
@@ -550,8 +563,8 @@ namespace DorleLia.Pages
                     return;
                 }
 
-                WaveFileReader wavFile = new WaveFileReader(uri);
-                WaveOut wavOut = new WaveOut
+                wavFile = new WaveFileReader(uri);
+                wavOut = new WaveOut
                 {
                     DeviceNumber = Manager.Config?.RingingDevice?.m_idNAudio ?? -1
                 };
@@ -571,9 +584,11 @@ namespace DorleLia.Pages
                 button_playtestRing.IsEnabled = false;
                 m_testSound = true;
             }
-            catch (ArgumentNullException exception)
+            catch (Exception exception)
             {
                 Manager.Console.SendMessage(LogLevel.Error, exception.StackTrace, LogType.App);
+                wavOut?.Dispose();
+                wavFile?.Dispose();
             }
         }
 
@@ -617,9 +632,9 @@ namespace DorleLia.Pages
 
         private void button_Click(object sender, RoutedEventArgs e)
         {
-            // The file dialog runs on a worker task. Each result is marshalled back through a
-            // dispatcher before any control or config is touched.
-            Task.Factory.StartNew(() =>
+            // The file dialog needs the UI (STA) thread, so it is queued on the dispatcher and
+            // shown once this click handler has returned.
+            Dispatcher.InvokeAsync(() =>
             {
                 OpenFileDialog dlg = new OpenFileDialog
                 {
@@ -633,11 +648,10 @@ namespace DorleLia.Pages
                     {
                         string fileName = dlg.FileName.Split('\\')[dlg.FileName.Split('\\').Length - 1];
                         button_select_file.Content = fileName;
-                        // The chosen path is written to Manager.Config before Save is pressed.
-                        // Cancel restores the on-screen controls but not this value.
-                        Manager.Config.RingingFileUri = dlg.FileName;
+                        // The chosen path reaches Manager.Config only when Save is pressed.
+                        m_ringingFileUri = dlg.FileName;
                         Manager.Console.SendMessage(LogLevel.Debug, "A new ringing tone has been selected : " + dlg.FileName, LogType.App);
-                        if (dlg.FileName == Manager.Config.RingingFileUri)
+                        if (dlg.FileName == m_ringingFileUri)
                             UnlockSaveAndCancel();
                     });
                 }
@@ -737,7 +751,7 @@ namespace DorleLia.Pages
 
         private void popup_delay_popup_opened_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            Manager.Console.SendMessage(LogLevel.Info, "Keep popup open for : " + combobox_ringDuringCall.SelectedValue + " secondes", LogType.App);
+            Manager.Console.SendMessage(LogLevel.Info, "Keep popup open for : " + (sender as ComboBox)?.SelectedValue + " secondes", LogType.App);
             if (m_isLoaded)
                 UnlockSaveAndCancel();
         }
