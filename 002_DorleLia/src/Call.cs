@@ -1,6 +1,7 @@
 using System;
 using System.Windows.Media;
 using System.Windows;
+using DorleLia.Constantes;
 using DorleLia.Tools;
 using DorleLia.Managers;
 using System.ComponentModel;
@@ -427,11 +428,11 @@ namespace DorleLia
                 {
                     switch (state)
                     {
-                        case CallState.Early: BorderColor = (SolidColorBrush)new BrushConverter().ConvertFrom("#5daee1"); break;
-                        case CallState.Confirmed: BorderColor = (SolidColorBrush)new BrushConverter().ConvertFrom("#5de1aa"); break;
-                        case CallState.Connecting: BorderColor = (SolidColorBrush)new BrushConverter().ConvertFrom("#5daee1"); break;
-                        case CallState.Hold: BorderColor = (SolidColorBrush)new BrushConverter().ConvertFrom("#fff371"); break;
-                        case CallState.Disconnected: BorderColor = (SolidColorBrush)new BrushConverter().ConvertFrom("#ff7171"); break;
+                        case CallState.Early: BorderColor = (SolidColorBrush)new BrushConverter().ConvertFrom(ColorApp.CONNECTING); break;
+                        case CallState.Confirmed: BorderColor = (SolidColorBrush)new BrushConverter().ConvertFrom(ColorApp.CALL); break;
+                        case CallState.Connecting: BorderColor = (SolidColorBrush)new BrushConverter().ConvertFrom(ColorApp.CONNECTING); break;
+                        case CallState.Hold: BorderColor = (SolidColorBrush)new BrushConverter().ConvertFrom(ColorApp.PAUSE); break;
+                        case CallState.Disconnected: BorderColor = (SolidColorBrush)new BrushConverter().ConvertFrom(ColorApp.HANGUP); break;
                     }
                 }
                 catch (Exception ex)

@@ -1,3 +1,4 @@
+using DorleLia.Constantes;
 using DorleLia.Managers;
 using System;
 using System.Collections.Specialized;
@@ -43,7 +44,7 @@ namespace DorleLia.Pages
 
             Manager.SipEngine.Wrapper.OnRegistrationChange += Wrapper_OnRegistrationChange;
             textBox_status.SetResourceReference(ContentProperty, "uc_registred");
-            textBox_status.Foreground = (SolidColorBrush)new BrushConverter().ConvertFrom("#5de1aa");
+            textBox_status.Foreground = (SolidColorBrush)new BrushConverter().ConvertFrom(ColorApp.STATUS_OK);
             label_name.Content = Manager.Config.Name;
 
             if (MainWindow.m_paramPage == null)
@@ -121,7 +122,7 @@ namespace DorleLia.Pages
                             m_connectionUnreachable.Elapsed -= M_connectionUnreachable_Elapsed;
                             m_connectionUnreachable.Stop();
 
-                            MainWindow.m_mainPage.textBox_status.Foreground = (SolidColorBrush)new BrushConverter().ConvertFrom("#5de1aa");
+                            MainWindow.m_mainPage.textBox_status.Foreground = (SolidColorBrush)new BrushConverter().ConvertFrom(ColorApp.STATUS_OK);
                             isRegistered = true;
                             m_canPlayAnim = false;
 
