@@ -189,52 +189,46 @@ namespace PjsipWrapper
             {
                 case EventIds.IncomingCall:
                     {
-                        EventArgs ea = new EventArgs();
                         // Copying the delegate to a local before the null check keeps a handler
                         // removed on another thread from causing a null call.
                         EventHandler handler = c_wrapper.OnIncomingCall;
                         if (handler != null)
-                            handler(callId, ea);
+                            handler(callId, new EventArgs());
                         break;
                     }
                 case EventIds.IncomingCallForced:
                     {
-                        EventArgs ea = new EventArgs();
                         EventHandler handler = c_wrapper.OnIncomingCallForced;
                         if (handler != null)
-                            handler(callId, ea);
+                            handler(callId, new EventArgs());
                         break;
                     }
                 case EventIds.CallStateChange:
                     {
-                        EventArgs ea = new EventArgs();
                         EventHandler handler = c_wrapper.OnCallStateChange;
                         if (handler != null)
-                            handler(callId, ea);
+                            handler(callId, new EventArgs());
                         break;
                     }
                 case EventIds.CallMediaStateChange:
                     {
-                        EventArgs ea = new EventArgs();
                         EventHandler handler = c_wrapper.OnMediaStateChange;
                         if (handler != null)
-                            handler(callId, ea);
+                            handler(callId, new EventArgs());
                         break;
                     }
                 case EventIds.RegistrationStateChange:
                     {
-                        EventArgs ea = new EventArgs();
                         EventHandler handler = c_wrapper.OnRegistrationChange;
                         if (handler != null)
-                            handler(callId, ea);
+                            handler(callId, new EventArgs());
                         break;
                     }
                 case EventIds.Error:
                     {
-                        EventArgs ea = new EventArgs();
                         EventHandler handler = c_wrapper.OnError;
                         if (handler != null)
-                            handler(callId, ea);
+                            handler(callId, new EventArgs());
                         break;
                     }
                 // Ids not listed in EventIds are dropped silently; the ids are not flags and are
