@@ -41,7 +41,7 @@ namespace usbHID
         [Device(Constructor = usbHID.Constructor.ConstructorList.Sennheiser,
                 Opcode = "AckTerminateConnection",
                 Description = "Quand le bouton du casque est préssé pour la deuxieme fois")]
-        public static void OnButtonFalsePressed(usbHID.Constructor.Sennheiser headset, dynamic xmlRequest, int requestId)
+        public static void OnAckTerminateConnection(usbHID.Constructor.Sennheiser headset, dynamic xmlRequest, int requestId)
         {
             // This only logs the disconnect. No reconnect is attempted here, so after
             // AckTerminateConnection the chain starts again only on a new EvtSocketConnected.

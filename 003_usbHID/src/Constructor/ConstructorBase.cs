@@ -52,7 +52,7 @@ namespace usbHID.Constructor
             {
                 foreach (var attribute in method.GetCustomAttributes(typeof(DeviceAttribute), false))
                 {
-                    if ((DeviceAttribute)attribute != null)
+                    if (attribute != null)
                     {
                         m_handleFunctions.Add(new Tuple<DeviceAttribute, MethodInfo>((DeviceAttribute)attribute, method));
                     }
