@@ -1,11 +1,9 @@
 using System;
 using System.Net;
 using System.Text;
-using DorleLia;
-using DorleLia.Managers;
 using DorleLia.Tools;
 
-namespace dorlelia.managers
+namespace DorleLia.Managers
 {
     /// <summary>
     /// Requests to the provisioning server of the current profile.

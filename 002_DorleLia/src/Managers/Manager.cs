@@ -16,7 +16,7 @@ namespace DorleLia.Managers
         public static CallManager Call;
         public static RingingManager Ringing;
         public static DeviceManager Device;
-        public static dorlelia.managers.Comhubmanager Comhub;
+        public static Comhubmanager Comhub;
         public static ConsoleWindow Console;
         public static NotifManager Notification;
         public static Profile Profile;
@@ -52,7 +52,7 @@ namespace DorleLia.Managers
                 // Create one instance of the config manager
                 m_binarySerializer = new BinarySerializer();
 
-                Comhub = new dorlelia.managers.Comhubmanager();
+                Comhub = new Comhubmanager();
 
                 // Initialize sip engine
                 SipEngine = Singleton<SipEngine>.GetInstance().Initialize();
@@ -188,15 +188,15 @@ namespace DorleLia.Managers
         /// </summary>
         public static bool GetState()
         {
-            bool antwoord = false;
-            bool testWaarde = Manager.Call != null && Manager.Ringing != null && Manager.Device != null && Manager.SipEngine != null;
+            bool isReady = false;
+            bool servicesExist = Manager.Call != null && Manager.Ringing != null && Manager.Device != null && Manager.SipEngine != null;
 
-            if (testWaarde)
+            if (servicesExist)
             {
-                antwoord = testWaarde && (Manager.Call.IsInitialized && Manager.Ringing.IsInitialized && Manager.Device.IsInitialized && Manager.SipEngine.IsInitialized);
+                isReady = servicesExist && (Manager.Call.IsInitialized && Manager.Ringing.IsInitialized && Manager.Device.IsInitialized && Manager.SipEngine.IsInitialized);
             }
 
-            return antwoord;
+            return isReady;
         }
 
         #region Dispose
