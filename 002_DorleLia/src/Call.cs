@@ -70,15 +70,15 @@ namespace DorleLia
         {
             var result = Manager.Comhub.ExecRequest("settings/dialplan/get");
 
-            dynamic o1 = JsonConvert.DeserializeObject(result);
+            dynamic dialPlan = JsonConvert.DeserializeObject(result);
 
-            foreach (var o2 in o1.data)
+            foreach (var entry in dialPlan.data)
             {
-                Console.WriteLine(JsonConvert.DeserializeObject<Test>(o2.ToString()).extension);
+                Console.WriteLine(JsonConvert.DeserializeObject<DialPlanEntry>(entry.ToString()).extension);
             }
         }
 
-        public class Test
+        public class DialPlanEntry
         {
             public String extension { get; set; }
         }

@@ -345,20 +345,19 @@ namespace DorleLia
         {
             try
             {
-                var tempDw = sender;
                 DataWrapper dw = null;
                 if (!isFakeCall)
                 {
                     DispatchThreadPjsipAsync(() =>
                     {
-                        dw = this.Wrapper.GetCallInfo(tempDw.CallId) as DataWrapper;
+                        dw = this.Wrapper.GetCallInfo(sender.CallId) as DataWrapper;
                     }, false);
                 }
                 else
                 {
                     dw = new DataWrapper()
                     {
-                        CallId = tempDw.CallId,
+                        CallId = sender.CallId,
                         Name = "debug test",
                         Number = "00000000"
                     };
@@ -369,7 +368,7 @@ namespace DorleLia
                 if (dw == null)
                     return;
 
-                Call call = new Call(tempDw.CallId)
+                Call call = new Call(sender.CallId)
                 {
                     CallerName = dw?.Name,
                     CallerNumber = dw?.Number,
@@ -378,7 +377,7 @@ namespace DorleLia
                     CallDirection = CallDirection.Inbound,
                     CallState = isAutoAnswer ? CallState.Confirmed : CallState.Early,
                     IsInComunication = isAutoAnswer,
-                    TbCallId = tempDw.dorrivelCallId != null ? tempDw.dorrivelCallId : ""
+                    TbCallId = sender.dorrivelCallId != null ? sender.dorrivelCallId : ""
                 };
                 call.StartTimerCall();
 
@@ -480,15 +479,15 @@ namespace DorleLia
                 return;
             foreach (Call callFromSoftphone in Manager.Call.CallList)
             {
-                bool worked = false;
+                bool isInPjsip = false;
                 foreach (DataWrapper callPjsip in callListFromPjsip)
                 {
                     if (callFromSoftphone.PjsipCallId == callPjsip.CallId)
                     {
-                        worked = true;
+                        isInPjsip = true;
                     }
                 }
-                if (!worked && !callFromSoftphone.m_deleted)
+                if (!isInPjsip && !callFromSoftphone.m_deleted)
                 {
                     callFromSoftphone.Delete();
                     Manager.Console.SendMessage(LogLevel.Error, "GhostCall delected from softphone, remove it", LogType.Call);
@@ -505,33 +504,33 @@ namespace DorleLia
         {
             try
             {
-                String before = fullStrUserAgent.Replace("Microsoft ", "");
-                before = before.Replace("Windows", "Win");
-                if (before.Contains("Professionnel"))
+                String shortened = fullStrUserAgent.Replace("Microsoft ", "");
+                shortened = shortened.Replace("Windows", "Win");
+                if (shortened.Contains("Professionnel"))
                 {
-                    before = before.Replace("Professionnel", "Pro");
+                    shortened = shortened.Replace("Professionnel", "Pro");
                 }
-                if (before.Contains("Professional"))
+                if (shortened.Contains("Professional"))
                 {
-                    before = before.Replace("Professional", "Pro");
+                    shortened = shortened.Replace("Professional", "Pro");
                 }
-                if (before.Contains("Entreprise"))
+                if (shortened.Contains("Entreprise"))
                 {
-                    before = before.Replace("Entreprise", "Ent");
+                    shortened = shortened.Replace("Entreprise", "Ent");
                 }
-                if (before.Contains("Enterprise"))
+                if (shortened.Contains("Enterprise"))
                 {
-                    before = before.Replace("Enterprise", "Ent");
+                    shortened = shortened.Replace("Enterprise", "Ent");
                 }
-                if (before.Contains("Famille"))
+                if (shortened.Contains("Famille"))
                 {
-                    before = before.Replace("Famille", "Fam");
+                    shortened = shortened.Replace("Famille", "Fam");
                 }
-                if (before.Contains("Famille"))
+                if (shortened.Contains("Famille"))
                 {
-                    before = before.Replace("Famille", "Fam");
+                    shortened = shortened.Replace("Famille", "Fam");
                 }
-                return before;
+                return shortened;
             }
             catch (Exception e)
             {

@@ -475,7 +475,6 @@ namespace DorleLia.Managers
         /// <summary>
         /// Quand la source est initialisée
         /// On récupère le handle de la source
-        /// l'abonne : modif 1/2
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
@@ -496,7 +495,6 @@ namespace DorleLia.Managers
         }
         /// <summary>
         /// recupere les message windows et les parses pour envoyer un evenement de capturage
-        /// l'abonne : modif 2/2
         /// </summary>
         /// <param name="hwnd"></param>
         /// <param name="msg"></param>

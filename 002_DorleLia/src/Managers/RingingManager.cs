@@ -144,7 +144,7 @@ namespace DorleLia.Managers
 									volume.Volume = Manager.Config != null && Manager.Config.OutputRingingVolume.HasValue ? Manager.Config.OutputRingingVolume.Value : 0.5f;
 									loopStream.EnableLooping = true;
 
-									outEvent.DeviceNumber = Manager.Config != null && Manager.Config.RingingDevice != null && Manager.Config.RingingDevice.m_idNAudio != null ? Manager.Config.RingingDevice.m_idNAudio : 0;
+									outEvent.DeviceNumber = Manager.Config != null && Manager.Config.RingingDevice != null ? Manager.Config.RingingDevice.m_idNAudio : 0;
 									outEvent.Init(volume);
 									outEvent.Play();
 
@@ -185,7 +185,7 @@ namespace DorleLia.Managers
 			volume.Volume = Manager.Config != null && Manager.Config.OutputRingingVolume.HasValue ? Manager.Config.OutputRingingVolume.Value : 0.5f;
 
 			WaveOutEvent outEvent = new WaveOutEvent();
-			outEvent.DeviceNumber = Manager.Config != null && Manager.Config.RingingDevice != null && Manager.Config.RingingDevice.m_idNAudio != null ? Manager.Config.RingingDevice.m_idNAudio : 0;
+			outEvent.DeviceNumber = Manager.Config != null && Manager.Config.RingingDevice != null ? Manager.Config.RingingDevice.m_idNAudio : 0;
 			outEvent.Init(volume);
 			outEvent.Play();
 

@@ -149,20 +149,20 @@ namespace DorleLia.Pages
                     var clientP = new System.Text.RegularExpressions.Regex(@"([A-Za-z0-9]+)\.dorrivel\.fr")
                                             .Match(textBox_address.Text).Groups[1].Value;
                     bool isClientP = false;
-                    var _clientP = new System.Text.RegularExpressions.Regex(@"([A-Za-z0-9-.]+)\.clients\.dorrivel\.fr")
+                    var newProvClientP = new System.Text.RegularExpressions.Regex(@"([A-Za-z0-9-.]+)\.clients\.dorrivel\.fr")
                                             .Match(textBox_address.Text).Groups[1].Value;
-                    bool _isClientP = false;
+                    bool isNewProvClientP = false;
                     if (String.IsNullOrEmpty(ip))
                     {
                         if (!String.IsNullOrEmpty(clientP) && clientP != "clients")
                             isClientP = true;
-                        else if (!String.IsNullOrEmpty(_clientP)) // new prov
-                            _isClientP = true;
+                        else if (!String.IsNullOrEmpty(newProvClientP)) // new prov
+                            isNewProvClientP = true;
                         else
                             isSaasP = true;
 
-                        if (_isClientP)
-                            textBox_address.Text = _clientP + ".clients.dorrivel.fr";
+                        if (isNewProvClientP)
+                            textBox_address.Text = newProvClientP + ".clients.dorrivel.fr";
                         else if (isClientP)
                             textBox_address.Text = clientP + ".dorrivel.fr";
                         else if (isSaasP)
@@ -176,7 +176,7 @@ namespace DorleLia.Pages
 
                     lock (this)
                     {
-                        string sipDomane = "", username="", password="";
+                        string sipDomaine = "", username="", password="";
                         object provisioning = null;
                         // The flag must be set before ShowSplashLoader, because that method reads
                         // it on the dispatcher to choose between the loader view and the reset
@@ -204,7 +204,7 @@ namespace DorleLia.Pages
                                     // The fields are read inside the dispatcher callback, so the
                                     // values are taken on the UI thread after the normalisation
                                     // above.
-                                    sipDomane   = textBox_address.Text;
+                                    sipDomaine  = textBox_address.Text;
                                     username    = ComboboxProfiles.Text;
                                     password    = textBox_password.Password;
                                 }
@@ -224,7 +224,7 @@ namespace DorleLia.Pages
                                 // Annuler can be pressed. On failure prov is null, and
                                 // ThrowProvisioningError has already queued the message and the
                                 // reset of the login view. After Annuler the login goes no further.
-                                await Task.Run(() => StartProvisioning(username, password, sipDomane, out provisioning));
+                                await Task.Run(() => StartProvisioning(username, password, sipDomaine, out provisioning));
 
                                 if (provisioning != null && m_tryConnexion)
                                 {
@@ -712,7 +712,7 @@ namespace DorleLia.Pages
             }
             catch (Exception ex)
             {
-                ExceptionDispatcher exceptionDispatcher      = new ExceptionDispatcher(ex);
+                new ExceptionDispatcher(ex);
             }
         }
 

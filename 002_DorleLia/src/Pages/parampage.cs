@@ -179,16 +179,16 @@ namespace DorleLia.Pages
                     {
                         // "Wave mapper" is shown under the label "Mixage stereo". SaveParam
                         // reverses this mapping, so both places must use the same two strings.
-                        string m_name = item.m_name == "Wave mapper" ? "Mixage stereo" : item.m_name;
+                        string displayName = item.m_name == "Wave mapper" ? "Mixage stereo" : item.m_name;
                         if (item.m_deviceType == DeviceType.INPUT)
                             if (!comboBox_input.Items.Contains(item.m_name))
-                                comboBox_input.Items.Add(m_name);
+                                comboBox_input.Items.Add(displayName);
                         if (item.m_deviceType == DeviceType.OUTPUT)
                             if (!comboBox_output.Items.Contains(item.m_name))
-                                comboBox_output.Items.Add(m_name);
+                                comboBox_output.Items.Add(displayName);
                         if (item.m_deviceType == DeviceType.OUTPUT)
                             if (!comboBox_ringing.Items.Contains(item.m_name))
-                                comboBox_ringing.Items.Add(m_name);
+                                comboBox_ringing.Items.Add(displayName);
 
                     }
 
@@ -344,12 +344,12 @@ namespace DorleLia.Pages
                 Manager.Config.RingingDuringCallType = (RingDuringCallType) combobox_ringDuringCall.SelectedIndex;
                 // "Mixage stereo" is only a display label for the "Wave mapper" device. It is
                 // mapped back here, because lookups go by the NAudio name.
-                string m_name = (string)comboBox_ringing?.SelectedItem == "Mixage stereo" ? "Wave mapper" : (string)comboBox_ringing?.SelectedItem;
-                if (!string.IsNullOrEmpty(m_name))
+                string deviceName = (string)comboBox_ringing?.SelectedItem == "Mixage stereo" ? "Wave mapper" : (string)comboBox_ringing?.SelectedItem;
+                if (!string.IsNullOrEmpty(deviceName))
                 {
-                    Manager.Config.RingingDevice = Manager.Device.GetDeviceByNameFromNAudio(m_name, DeviceType.OUTPUT);
+                    Manager.Config.RingingDevice = Manager.Device.GetDeviceByNameFromNAudio(deviceName, DeviceType.OUTPUT);
                     if(Manager.Config.RingingDevice != null) Manager.Config.RingingDevice.m_isConnected = true;
-                    Manager.Console.SendMessage(LogLevel.Info, "Le peripherique : " + Manager.Device?.GetDeviceByNameFromNAudio(m_name, DeviceType.OUTPUT)?.m_name + " est selectionné pour la sonnerie", LogType.Config);
+                    Manager.Console.SendMessage(LogLevel.Info, "Le peripherique : " + Manager.Device?.GetDeviceByNameFromNAudio(deviceName, DeviceType.OUTPUT)?.m_name + " est selectionné pour la sonnerie", LogType.Config);
                 }
                 else
                 {
@@ -361,12 +361,12 @@ namespace DorleLia.Pages
                     else Manager.Config.RingingDevice.m_isConnected = false;
                 }
 
-                m_name = (string)comboBox_output?.SelectedItem == "Mixage stereo" ? "Wave mapper" : (string)comboBox_output?.SelectedItem;
-                if (!string.IsNullOrEmpty(m_name))
+                deviceName = (string)comboBox_output?.SelectedItem == "Mixage stereo" ? "Wave mapper" : (string)comboBox_output?.SelectedItem;
+                if (!string.IsNullOrEmpty(deviceName))
                 {
-                    Manager.Config.OutputDevice = Manager.Device.GetDeviceByNameFromNAudio(m_name, DeviceType.OUTPUT);
+                    Manager.Config.OutputDevice = Manager.Device.GetDeviceByNameFromNAudio(deviceName, DeviceType.OUTPUT);
                     if (Manager.Config.OutputDevice != null) Manager.Config.OutputDevice.m_isConnected = true;
-                    Manager.Console.SendMessage(LogLevel.Info, "Le peripherique : " + Manager.Device?.GetDeviceByNameFromNAudio(m_name, DeviceType.OUTPUT)?.m_name + " est selectionné pour le son", LogType.Config);
+                    Manager.Console.SendMessage(LogLevel.Info, "Le peripherique : " + Manager.Device?.GetDeviceByNameFromNAudio(deviceName, DeviceType.OUTPUT)?.m_name + " est selectionné pour le son", LogType.Config);
                 }
                 else
                 {
@@ -378,12 +378,12 @@ namespace DorleLia.Pages
                     else Manager.Config.OutputDevice.m_isConnected = false;
                 }
 
-                m_name =(string) comboBox_input?.SelectedItem == "Mixage stereo" ? "Wave mapper" : (string)comboBox_input?.SelectedItem;
-                if (!string.IsNullOrEmpty(m_name))
+                deviceName =(string) comboBox_input?.SelectedItem == "Mixage stereo" ? "Wave mapper" : (string)comboBox_input?.SelectedItem;
+                if (!string.IsNullOrEmpty(deviceName))
                 {
-                    Manager.Config.InputDevice = Manager.Device.GetDeviceByNameFromNAudio(m_name, DeviceType.INPUT);
+                    Manager.Config.InputDevice = Manager.Device.GetDeviceByNameFromNAudio(deviceName, DeviceType.INPUT);
                     if(Manager.Config.InputDevice != null) Manager.Config.InputDevice.m_isConnected = true;
-                    Manager.Console.SendMessage(LogLevel.Info, "Le peripherique : " + Manager.Device?.GetDeviceByNameFromNAudio(m_name, DeviceType.INPUT)?.m_name + " est selectionné pour le micro", LogType.Config);
+                    Manager.Console.SendMessage(LogLevel.Info, "Le peripherique : " + Manager.Device?.GetDeviceByNameFromNAudio(deviceName, DeviceType.INPUT)?.m_name + " est selectionné pour le micro", LogType.Config);
                 }
                 else
                 {
@@ -518,11 +518,11 @@ namespace DorleLia.Pages
                     wavOut.Dispose();
                     wavFile.Dispose();
                 };
-                VolumeSampleProvider m_volumeProvider = new VolumeSampleProvider(wavFile.ToSampleProvider());
-                wavOut.Init(m_volumeProvider);
+                VolumeSampleProvider volumeProvider = new VolumeSampleProvider(wavFile.ToSampleProvider());
+                wavOut.Init(volumeProvider);
                 // The volume is applied after Init. The ring test sets it before Init. Either
                 // order takes effect, because VolumeSampleProvider reads Volume per buffer.
-                if( Manager.Config != null) m_volumeProvider.Volume = Manager.Config?.OutputVolume ?? 0.5f;
+                if( Manager.Config != null) volumeProvider.Volume = Manager.Config?.OutputVolume ?? 0.5f;
                 wavOut.Play();
                 button_playtest.IsEnabled = false;
                 button_playtestRing.IsEnabled = false;
@@ -576,9 +576,9 @@ namespace DorleLia.Pages
                     wavOut.Dispose();
                     wavFile.Dispose();
                 };
-                VolumeSampleProvider m_volumeProvider = new VolumeSampleProvider(wavFile.ToSampleProvider());
-                if (Manager.Config != null) m_volumeProvider.Volume = Manager.Config?.OutputRingingVolume ?? 0.5f;
-                wavOut.Init(m_volumeProvider);
+                VolumeSampleProvider volumeProvider = new VolumeSampleProvider(wavFile.ToSampleProvider());
+                if (Manager.Config != null) volumeProvider.Volume = Manager.Config?.OutputRingingVolume ?? 0.5f;
+                wavOut.Init(volumeProvider);
                 wavOut.Play();
                 button_playtest.IsEnabled = false;
                 button_playtestRing.IsEnabled = false;
